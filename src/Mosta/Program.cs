@@ -206,11 +206,11 @@ namespace Modest.Executables.Mosta
             {
                 if (parameters.InvokeDot)
                 {
-                    Process.Start(parameters.DotOutputFile);
+                    Process.Start(new ProcessStartInfo(parameters.DotOutputFile) { UseShellExecute = true });
                 }
                 else if (parameters.OutputFile != null)
                 {
-                    Process.Start(parameters.OutputFile);
+                    Process.Start(new ProcessStartInfo(parameters.OutputFile) { UseShellExecute = true });
                 }
             }
 
