@@ -1,0 +1,300 @@
+// Stand-in for the Modest Toolset's Modest.Automaton.dll: the automata model, its dot export and transformations.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.RegularExpressions;
+using Modest.Modularity;
+
+namespace Modest.Automata
+{
+    public sealed class Network : IModel
+    {
+        public List<Automaton> Automata { get; } = new List<Automaton>();
+    }
+
+    public sealed class Automaton
+    {
+        public string Name { get; set; }
+
+        public List<Location> Locations { get; } = new List<Location>();
+
+        public Location Initial { get; set; }
+    }
+
+    public sealed class Location
+    {
+        public string Label { get; set; }
+
+        public string Invariant { get; set; }
+
+        public List<Edge> Edges { get; } = new List<Edge>();
+    }
+
+    public sealed class Edge
+    {
+        public string Action { get; set; } = "tau";
+
+        public string Guard { get; set; }
+
+        public string Deadline { get; set; }
+
+        public string Rate { get; set; }
+
+        public List<Branch> Branches { get; } = new List<Branch>();
+    }
+
+    public sealed class Branch
+    {
+        public double Probability { get; set; } = 1;
+
+        public List<(string Variable, string Expression)> Assignments { get; set; } = new List<(string Variable, string Expression)>();
+
+        public Location Target { get; set; }
+    }
+
+    public sealed class DotParameters : IParameterObject
+    {
+        public bool ShowInvariants { get; set; } = true;
+
+        public bool ShowLocationLabels { get; set; } = true;
+
+        public bool ShowRates { get; set; } = true;
+
+        public bool ShowGuards { get; set; } = true;
+
+        public bool ShowDeadlines { get; set; } = true;
+    }
+
+    [Guid("34F6DA68-FAC7-4984-B419-6D891B85FFB7")]
+    public sealed class DotExport : IExportConversion
+    {
+        public IParameterObject GetDefaultConversionParameters()
+        {
+            return new DotParameters();
+        }
+
+        public bool Export(IParameterObject parameters, IModel model, Stream stream, OperationState state, IOutputHandler errors)
+        {
+            var show = (DotParameters)parameters;
+            state.Status = "Writing dot output...";
+            using (var writer = new StreamWriter(stream, new UTF8Encoding(false), 4096, true))
+            {
+                writer.WriteLine("digraph {");
+                var automata = ((Network)model).Automata;
+                for (int a = 0; a < automata.Count; a++)
+                {
+                    var locations = automata[a].Locations;
+                    writer.WriteLine("  subgraph cluster{0} {{\n    label={1};\n    a{0}i [shape=point];\n    a{0}i -> a{0}l{2};", a, Label(automata[a].Name), locations.IndexOf(automata[a].Initial));
+                    int point = 0;
+                    foreach (var location in locations)
+                    {
+                        string id = "a" + a + "l" + locations.IndexOf(location);
+                        writer.WriteLine("    {0} [label={1}];", id, Label(show.ShowLocationLabels ? location.Label : locations.IndexOf(location).ToString(), show.ShowInvariants ? Wrap("invariant", location.Invariant) : null));
+                        foreach (var edge in location.Edges)
+                        {
+                            var branch = edge.Branches[0];
+                            var lines = new[] { show.ShowGuards ? Wrap("when", edge.Guard) : null, show.ShowDeadlines ? Wrap("urgent", edge.Deadline) : null, show.ShowRates ? Wrap("rate", edge.Rate) : null, edge.Action };
+                            if (edge.Branches.Count == 1 && branch.Probability == 1)
+                            {
+                                writer.WriteLine("    {0} -> a{1}l{2} [label={3}];", id, a, locations.IndexOf(branch.Target), Label(lines.Append(Assignments(branch)).ToArray()));
+                                continue;
+                            }
+                            string pointId = "a" + a + "p" + point++;
+                            writer.WriteLine("    {0} [shape=point];\n    {1} -> {0} [arrowhead=none, label={2}];", pointId, id, Label(lines));
+                            foreach (var target in edge.Branches)
+                            {
+                                writer.WriteLine("    {0} -> a{1}l{2} [label={3}];", pointId, a, locations.IndexOf(target.Target), Label(Math.Round(target.Probability, 4).ToString(CultureInfo.InvariantCulture), Assignments(target)));
+                            }
+                        }
+                    }
+                    writer.WriteLine("  }");
+                }
+                writer.WriteLine("}");
+            }
+            return true;
+        }
+
+        private static string Wrap(string keyword, string expression)
+        {
+            return expression == null ? null : keyword + "(" + expression + ")";
+        }
+
+        private static string Assignments(Branch branch)
+        {
+            return branch.Assignments.Count == 0 ? null : "{= " + string.Join(", ", branch.Assignments.Select(x => x.Variable + " = " + x.Expression)) + " =}";
+        }
+
+        // A quoted dot label of the given lines, those that are null left out.
+        private static string Label(params string[] lines)
+        {
+            return "\"" + string.Join("\\n", lines.Where(line => line != null).Select(line => line.Replace("\\", "\\\\").Replace("\"", "\\\""))) + "\"";
+        }
+    }
+
+    [Guid("938E85C2-166C-4F42-BD1A-AF9B3F6608FC")]
+    public sealed class Unroll : ITransformation
+    {
+        private static readonly Regex DiscreteUniform = new Regex(@"^\s*DiscreteUniform\s*\(\s*(-?\d+)\s*,\s*(-?\d+)\s*\)\s*$");
+
+        public IParameterObject GetDefaultParameters()
+        {
+            return null;
+        }
+
+        public IModel Transform(IParameterObject parameters, IModel model, OperationState state, IOutputHandler errors)
+        {
+            state.Status = "Unrolling distributions...";
+            foreach (var edge in ((Network)model).Automata.SelectMany(automaton => automaton.Locations).SelectMany(location => location.Edges))
+            {
+                for (int i = 0; i < edge.Branches.Count; i++)
+                {
+                    var branch = edge.Branches[i];
+                    int index = branch.Assignments.FindIndex(x => DiscreteUniform.IsMatch(x.Expression));
+                    if (index < 0)
+                    {
+                        continue;
+                    }
+                    var match = DiscreteUniform.Match(branch.Assignments[index].Expression);
+                    int low = int.Parse(match.Groups[1].Value), high = int.Parse(match.Groups[2].Value);
+                    edge.Branches.RemoveAt(i);
+                    for (int value = high; value >= low; value--)
+                    {
+                        var assignments = branch.Assignments.ToList();
+                        assignments[index] = (assignments[index].Variable, value.ToString());
+                        edge.Branches.Insert(i, new Branch { Probability = branch.Probability / (high - low + 1), Assignments = assignments, Target = branch.Target });
+                    }
+                    i--;
+                }
+            }
+            return model;
+        }
+    }
+
+    [Guid("44BFD4AE-505E-4C93-AB6C-F74C6301C1E7")]
+    public sealed class Flatten : ITransformation
+    {
+        public IParameterObject GetDefaultParameters()
+        {
+            return null;
+        }
+
+        public IModel Transform(IParameterObject parameters, IModel model, OperationState state, IOutputHandler errors)
+        {
+            state.Status = "Flattening...";
+            var automata = ((Network)model).Automata;
+            var shared = automata.SelectMany(automaton => automaton.Locations.SelectMany(location => location.Edges).Select(edge => edge.Action).Where(action => action != "tau").Distinct())
+                .GroupBy(action => action).Where(group => group.Count() > 1).Select(group => group.Key).ToHashSet();
+            var product = new Automaton { Name = string.Join(" || ", automata.Select(automaton => automaton.Name)) };
+            var states = new Dictionary<string, (Location Location, Location[] Parts)>();
+            var queue = new Queue<(Location Location, Location[] Parts)>();
+            Func<Location[], Location> get = parts =>
+            {
+                string label = string.Join(" || ", parts.Select(part => part.Label));
+                if (!states.TryGetValue(label, out var found))
+                {
+                    found = (new Location { Label = label, Invariant = Join(parts.Select(part => part.Invariant), " && ") }, parts);
+                    states[label] = found;
+                    product.Locations.Add(found.Location);
+                    queue.Enqueue(found);
+                }
+                return found.Location;
+            };
+            product.Initial = get(automata.Select(automaton => automaton.Initial).ToArray());
+            while (queue.Count > 0)
+            {
+                if (state.CancellationToken.IsCancellationRequested)
+                {
+                    errors.Error("Operation cancelled.");
+                    return null;
+                }
+                var (source, parts) = queue.Dequeue();
+                var moves = new List<(int[] Movers, Edge[] Edges)>();
+                for (int i = 0; i < parts.Length; i++)
+                {
+                    moves.AddRange(from edge in parts[i].Edges where !shared.Contains(edge.Action) select (new[] { i }, new[] { edge }));
+                }
+                foreach (var action in shared)
+                {
+                    var movers = Enumerable.Range(0, parts.Length).Where(i => automata[i].Locations.Any(l => l.Edges.Any(e => e.Action == action))).ToArray();
+                    var combinations = new List<Edge[]> { new Edge[0] };
+                    foreach (int i in movers)
+                    {
+                        combinations = (from c in combinations from e in parts[i].Edges where e.Action == action select c.Append(e).ToArray()).ToList();
+                    }
+                    moves.AddRange(combinations.Select(c => (movers, c)));
+                }
+                foreach (var (movers, edges) in moves)
+                {
+                    var edge = new Edge { Action = edges[0].Action, Guard = Join(edges.Select(e => e.Guard), " && "), Deadline = Join(edges.Select(e => e.Deadline), " && "), Rate = Join(edges.Select(e => e.Rate), " * ") };
+                    var branches = new List<(Branch Branch, Location[] Target)> { (new Branch(), parts) };
+                    for (int k = 0; k < movers.Length; k++)
+                    {
+                        branches = (from b in branches
+                                    from e in edges[k].Branches
+                                    select (new Branch { Probability = b.Branch.Probability * e.Probability, Assignments = b.Branch.Assignments.Concat(e.Assignments).ToList() }, With(b.Target, movers[k], e.Target))).ToList();
+                    }
+                    foreach (var (branch, target) in branches)
+                    {
+                        branch.Target = get(target);
+                        edge.Branches.Add(branch);
+                    }
+                    source.Edges.Add(edge);
+                }
+            }
+            var network = new Network();
+            network.Automata.Add(product);
+            return network;
+        }
+
+        private static Location[] With(Location[] parts, int index, Location location)
+        {
+            var result = (Location[])parts.Clone();
+            result[index] = location;
+            return result;
+        }
+
+        private static string Join(IEnumerable<string> parts, string separator)
+        {
+            var given = parts.Where(part => part != null).ToList();
+            return given.Count == 0 ? null : string.Join(separator, given);
+        }
+    }
+
+    public sealed class StaParameters : IParameterObject
+    {
+        public bool OptimizeVariables { get; set; } = true;
+    }
+
+    [Guid("10D9051D-FA26-468F-B138-60F26C729037")]
+    public sealed class Sta : ITransformation
+    {
+        public IParameterObject GetDefaultParameters()
+        {
+            return new StaParameters();
+        }
+
+        public IModel Transform(IParameterObject parameters, IModel model, OperationState state, IOutputHandler errors)
+        {
+            if (!((StaParameters)parameters).OptimizeVariables)
+            {
+                return model;
+            }
+            state.Status = "Optimising variables...";
+            var locations = ((Network)model).Automata.SelectMany(automaton => automaton.Locations).ToList();
+            var edges = locations.SelectMany(location => location.Edges).ToList();
+            var assignments = edges.SelectMany(edge => edge.Branches).SelectMany(branch => branch.Assignments).ToList();
+            var read = locations.Select(location => location.Invariant).Concat(edges.SelectMany(edge => new[] { edge.Guard, edge.Deadline, edge.Rate })).Where(text => text != null).ToList();
+            var unread = assignments.Select(x => x.Variable).Distinct()
+                .Where(v => !read.Concat(from x in assignments where x.Variable != v select x.Expression).Any(text => Regex.IsMatch(text, @"\b" + Regex.Escape(v) + @"\b"))).ToHashSet();
+            foreach (var branch in edges.SelectMany(edge => edge.Branches))
+            {
+                branch.Assignments.RemoveAll(x => unread.Contains(x.Variable));
+            }
+            return model;
+        }
+    }
+}
