@@ -56,6 +56,27 @@ namespace Modest.Automata
         public Location Target { get; set; }
     }
 
+    public static class Expressions
+    {
+        // The parts of a text split at the separator outside brackets.
+        public static IEnumerable<string> Split(string text, char separator)
+        {
+            int depth = 0, start = 0;
+            for (int i = 0; i <= text.Length; i++)
+            {
+                if (i == text.Length || (text[i] == separator && depth == 0))
+                {
+                    yield return text.Substring(start, i - start);
+                    start = i + 1;
+                }
+                else
+                {
+                    depth += text[i] == '(' ? 1 : text[i] == ')' ? -1 : 0;
+                }
+            }
+        }
+    }
+
     public sealed class DotParameters : IParameterObject
     {
         public bool ShowInvariants { get; set; } = true;

@@ -325,7 +325,7 @@ namespace Modest.Language
             var assignments = new List<(string Variable, string Expression)>();
             if (this.Accept("{="))
             {
-                foreach (var assignment in Split(this.Until("=}")))
+                foreach (var assignment in Expressions.Split(this.Until("=}"), ','))
                 {
                     int equals = assignment.IndexOf('=');
                     if (equals < 0)
@@ -419,24 +419,6 @@ namespace Modest.Language
         private static string Normalise(string expression)
         {
             return Regex.Replace(expression.Trim(), @"\s+", " ");
-        }
-
-        // The parts of a list split at the commas outside brackets.
-        private static IEnumerable<string> Split(string list)
-        {
-            int depth = 0, start = 0;
-            for (int i = 0; i <= list.Length; i++)
-            {
-                if (i == list.Length || (list[i] == ',' && depth == 0))
-                {
-                    yield return list.Substring(start, i - start);
-                    start = i + 1;
-                }
-                else
-                {
-                    depth += list[i] == '(' ? 1 : list[i] == ')' ? -1 : 0;
-                }
-            }
         }
 
         public sealed class SyntaxException : Exception

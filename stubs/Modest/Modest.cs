@@ -348,7 +348,7 @@ namespace Modest.Modularity
         public IModel[] Execute(IModel model, Func<Guid, IParameterObject> parameters, OperationState state, IOutputHandler errors)
         {
             var stepStates = state.Bind(this.steps.Select(step => 1).ToArray());
-            for (int i = 0; i < this.steps.Length && model != null; i++)
+            for (int i = 0; i < this.steps.Length; i++)
             {
                 if (state.CancellationToken.IsCancellationRequested)
                 {
@@ -356,9 +356,13 @@ namespace Modest.Modularity
                     return null;
                 }
                 model = Step(this.steps[i]).Transform(parameters(this.steps[i]), model, stepStates[i], errors);
+                if (model == null)
+                {
+                    return null;
+                }
                 stepStates[i].MarkCompleted();
             }
-            return model == null ? null : new[] { model };
+            return new[] { model };
         }
 
         private static ITransformation Step(Guid step)
