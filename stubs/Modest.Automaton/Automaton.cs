@@ -56,8 +56,67 @@ namespace Modest.Automata
         public Location Target { get; set; }
     }
 
+    // What the input formalisms share: each file is read in turn into one network.
+    public abstract class InputToolchain : IInputToolchain
+    {
+        protected InputToolchain(string name, params string[] fileExtensions)
+        {
+            this.Name = name;
+            this.FileExtensions = fileExtensions;
+        }
+
+        public string Name { get; }
+
+        public string[] FileExtensions { get; }
+
+        public IParameterObject GetDefaultInputParameters()
+        {
+            return null;
+        }
+
+        public IModel Load(IParameterObject parameters, Stream[] streams, IEnumerable<string> fileNames, OperationState state, IOutputHandler errors)
+        {
+            state.Status = "Reading " + this.Name + " model...";
+            var network = new Network();
+            var names = fileNames.ToArray();
+            for (int i = 0; i < streams.Length; i++)
+            {
+                try
+                {
+                    this.Read(new StreamReader(streams[i]).ReadToEnd(), network);
+                }
+                catch (ModelException x)
+                {
+                    errors.Error(names[i] + "(" + x.Line + "): " + x.Message);
+                    return null;
+                }
+            }
+            return network;
+        }
+
+        protected abstract void Read(string text, Network network);
+    }
+
+    public sealed class ModelException : Exception
+    {
+        public ModelException(string message, int line)
+            : base(message)
+        {
+            this.Line = line;
+        }
+
+        public int Line { get; }
+    }
+
     public static class Expressions
     {
+        // The parts that are not null joined, or null when there are none.
+        public static string Join(string separator, IEnumerable<string> parts)
+        {
+            var given = parts.Where(part => part != null).ToList();
+            return given.Count == 0 ? null : string.Join(separator, given);
+        }
+
         // The parts of a text split at the separator outside brackets.
         public static IEnumerable<string> Split(string text, char separator)
         {
@@ -217,7 +276,7 @@ namespace Modest.Automata
                 string label = string.Join(" || ", parts.Select(part => part.Label));
                 if (!states.TryGetValue(label, out var found))
                 {
-                    found = (new Location { Label = label, Invariant = Join(parts.Select(part => part.Invariant), " && ") }, parts);
+                    found = (new Location { Label = label, Invariant = Expressions.Join(" && ", parts.Select(part => part.Invariant)) }, parts);
                     states[label] = found;
                     product.Locations.Add(found.Location);
                     queue.Enqueue(found);
@@ -250,7 +309,7 @@ namespace Modest.Automata
                 }
                 foreach (var (movers, edges) in moves)
                 {
-                    var edge = new Edge { Action = edges[0].Action, Guard = Join(edges.Select(e => e.Guard), " && "), Deadline = Join(edges.Select(e => e.Deadline), " && "), Rate = Join(edges.Select(e => e.Rate), " * ") };
+                    var edge = new Edge { Action = edges[0].Action, Guard = Expressions.Join(" && ", edges.Select(e => e.Guard)), Deadline = Expressions.Join(" && ", edges.Select(e => e.Deadline)), Rate = Expressions.Join(" * ", edges.Select(e => e.Rate)) };
                     var branches = new List<(Branch Branch, Location[] Target)> { (new Branch(), parts) };
                     for (int k = 0; k < movers.Length; k++)
                     {
@@ -276,12 +335,6 @@ namespace Modest.Automata
             var result = (Location[])parts.Clone();
             result[index] = location;
             return result;
-        }
-
-        private static string Join(IEnumerable<string> parts, string separator)
-        {
-            var given = parts.Where(part => part != null).ToList();
-            return given.Count == 0 ? null : string.Join(separator, given);
         }
     }
 

@@ -2,58 +2,24 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Modest.Automata;
-using Modest.Modularity;
 
 namespace Modest.Language
 {
     [Guid("BC4B1A96-D777-4482-888B-390E7A456446")]
-    public sealed class ModestToolchain : IInputToolchain
+    public sealed class ModestToolchain : InputToolchain
     {
-        public string Name
+        public ModestToolchain()
+            : base("modest", ".modest")
         {
-            get
-            {
-                return "modest";
-            }
         }
 
-        public string[] FileExtensions
+        protected override void Read(string text, Network network)
         {
-            get
-            {
-                return new[] { ".modest" };
-            }
-        }
-
-        public IParameterObject GetDefaultInputParameters()
-        {
-            return null;
-        }
-
-        public IModel Load(IParameterObject parameters, Stream[] streams, IEnumerable<string> fileNames, OperationState state, IOutputHandler errors)
-        {
-            state.Status = "Reading Modest model...";
-            var network = new Network();
-            var names = fileNames.ToArray();
-            for (int i = 0; i < streams.Length; i++)
-            {
-                var parser = new Parser(new StreamReader(streams[i]).ReadToEnd());
-                try
-                {
-                    network.Automata.AddRange(parser.ParseModel().Select(Explore));
-                }
-                catch (Parser.SyntaxException x)
-                {
-                    errors.Error(names[i] + "(" + x.Line + "): " + x.Message);
-                    return null;
-                }
-            }
-            return network;
+            network.Automata.AddRange(new Parser(text).ParseModel().Select(Explore));
         }
 
         // The automaton whose locations are the behaviours still to do, found from the initial one.
@@ -69,7 +35,7 @@ namespace Modest.Language
                 {
                     found[label] = location = new Location { Label = label, Invariant = behaviour?.Invariant() };
                     automaton.Locations.Add(location);
-                    queue.Enqueue((location, behaviour));
+                    queue.Enqueue((location, behaviour ?? new Behaviour { Kind = "stop" }));
                 }
                 return location;
             };
@@ -77,7 +43,7 @@ namespace Modest.Language
             while (queue.Count > 0)
             {
                 var (location, behaviour) = queue.Dequeue();
-                foreach (var (edge, rests) in behaviour?.Moves() ?? Enumerable.Empty<(Edge, Behaviour[])>())
+                foreach (var (edge, rests) in behaviour.Moves())
                 {
                     for (int k = 0; k < rests.Length; k++)
                     {
@@ -99,11 +65,12 @@ namespace Modest.Language
         public string Text;
 
         // The parts; for an action the behaviour after each branch, null when finished.
-        public Behaviour[] Parts = new Behaviour[0];
+        public Behaviour[] Parts;
 
+        // For an action: palt or not, and the weight and assignments of each branch.
         public bool Palt;
 
-        public double[] Weights;
+        public double[] Weights = { 1 };
 
         public List<(string Variable, string Expression)>[] Assignments;
 
@@ -112,26 +79,18 @@ namespace Modest.Language
             return first == null ? second : new Behaviour { Kind = ";", Parts = new[] { first, second } };
         }
 
-        public static string Join(params string[] parts)
-        {
-            var given = parts.Where(part => part != null).ToArray();
-            return given.Length == 0 ? null : string.Join(" && ", given);
-        }
-
         public string Invariant()
         {
             switch (this.Kind)
             {
-                case "invariant":
-                    return Join(this.Text, this.Parts[0].Invariant());
                 case "alt":
                 case "do":
-                    return Join(this.Parts.Select(part => part.Invariant()).ToArray());
+                    return Expressions.Join(" && ", this.Parts.Select(part => part.Invariant()));
                 case "action":
                 case "stop":
                     return null;
                 default:
-                    return this.Parts[0].Invariant();
+                    return Expressions.Join(" && ", new[] { this.Kind == "invariant" ? this.Text : null, this.Parts[0].Invariant() });
             }
         }
 
@@ -142,13 +101,10 @@ namespace Modest.Language
             {
                 case "action":
                     var edge = new Edge { Action = this.Text };
-                    for (int k = 0; k < this.Parts.Length; k++)
-                    {
-                        edge.Branches.Add(new Branch { Probability = this.Weights[k] / this.Weights.Sum(), Assignments = this.Assignments[k].ToList() });
-                    }
+                    edge.Branches.AddRange(this.Weights.Select((weight, k) => new Branch { Probability = weight / this.Weights.Sum(), Assignments = this.Assignments[k].ToList() }));
                     return new[] { (edge, this.Parts) };
                 case "stop":
-                    return Enumerable.Empty<(Edge, Behaviour[])>();
+                    return new (Edge, Behaviour[])[0];
                 case "alt":
                     return this.Parts.SelectMany(part => part.Moves());
                 case "do":
@@ -158,9 +114,9 @@ namespace Modest.Language
                 default:
                     return this.Parts[0].Moves().Select(move =>
                     {
-                        move.Edge.Guard = this.Kind == "when" ? Join(this.Text, move.Edge.Guard) : move.Edge.Guard;
-                        move.Edge.Deadline = this.Kind == "urgent" ? Join(this.Text, move.Edge.Deadline) : move.Edge.Deadline;
-                        move.Edge.Rate = this.Kind == "rate" ? Join(this.Text, move.Edge.Rate) : move.Edge.Rate;
+                        move.Edge.Guard = this.Kind == "when" ? Expressions.Join(" && ", new[] { this.Text, move.Edge.Guard }) : move.Edge.Guard;
+                        move.Edge.Deadline = this.Kind == "urgent" ? Expressions.Join(" && ", new[] { this.Text, move.Edge.Deadline }) : move.Edge.Deadline;
+                        move.Edge.Rate = this.Kind == "rate" ? Expressions.Join(" && ", new[] { this.Text, move.Edge.Rate }) : move.Edge.Rate;
                         return move;
                     });
             }
@@ -181,11 +137,8 @@ namespace Modest.Language
                 case "stop":
                     return "stop";
                 case "action":
-                    if (!this.Palt)
-                    {
-                        return this.Text + Write(this.Assignments[0]);
-                    }
-                    return this.Text + " palt { " + string.Concat(this.Parts.Select((part, k) => ":" + this.Weights[k].ToString(CultureInfo.InvariantCulture) + ":" + Write(this.Assignments[k]) + (part == null ? string.Empty : " " + part) + " ")) + "}";
+                    var branches = this.Parts.Select((part, k) => ":" + this.Weights[k].ToString(CultureInfo.InvariantCulture) + ":" + Write(this.Assignments[k]) + (part == null ? string.Empty : " " + part) + " ");
+                    return this.Text + (this.Palt ? " palt { " + string.Concat(branches) + "}" : Write(this.Assignments[0]));
                 default:
                     return this.Kind + "(" + this.Text + ") " + this.Parts[0];
             }
@@ -200,7 +153,7 @@ namespace Modest.Language
     internal sealed class Parser
     {
         private static readonly Regex Space = new Regex(@"\G(?:\s|//[^\n]*|/\*[\s\S]*?\*/)*");
-        private static readonly Regex Word = new Regex(@"\G(?:[A-Za-z_]\w*|[0-9.]+)");
+        private static readonly Regex Word = new Regex(@"\G(?:[\w.]+|::|{=|.?)");
         private readonly string text;
         private readonly Dictionary<string, Behaviour> processes = new Dictionary<string, Behaviour>();
         private readonly List<(Behaviour Call, int Position)> calls = new List<(Behaviour Call, int Position)>();
@@ -218,11 +171,10 @@ namespace Modest.Language
                 if (new[] { "action", "int", "bool", "real", "clock" }.Any(this.Accept))
                 {
                     this.Until(";");
-                    this.position++;
                 }
                 else if (this.Accept("process"))
                 {
-                    string name = this.Name("process name");
+                    string name = this.Name("Process name");
                     this.Expect("(");
                     this.Expect(")");
                     this.Expect("{");
@@ -234,21 +186,17 @@ namespace Modest.Language
                     break;
                 }
             }
-            var result = this.Accept("par") ? this.Branches() : new List<Behaviour> { this.Sequence() };
+            var result = this.Accept("par") ? this.Branches() : new[] { this.Sequence() };
             if (this.Peek() != string.Empty)
             {
                 throw this.Error("End of model expected.");
             }
-            foreach (var (call, callPosition) in this.calls)
+            foreach (var (call, start) in this.calls)
             {
-                if (!this.processes.TryGetValue(call.Text, out var body))
-                {
-                    this.position = callPosition;
-                    throw this.Error("Unknown process \"" + call.Text + "\".");
-                }
-                call.Parts = new[] { body };
+                this.position = start;
+                call.Parts = new[] { this.processes.GetValueOrDefault(call.Text) ?? throw this.Error("Unknown process \"" + call.Text + "\".") };
             }
-            return result;
+            return result.ToList();
         }
 
         private Behaviour Sequence()
@@ -259,44 +207,42 @@ namespace Modest.Language
 
         private Behaviour Unary()
         {
-            foreach (var kind in new[] { "alt", "do" })
+            string keyword = this.Peek();
+            if (keyword == "alt" || keyword == "do")
             {
-                if (this.Accept(kind))
-                {
-                    return new Behaviour { Kind = kind, Parts = this.Branches().ToArray() };
-                }
+                this.Accept(keyword);
+                return new Behaviour { Kind = keyword, Parts = this.Branches() };
             }
-            foreach (var prefix in new[] { "invariant", "when", "urgent", "rate" })
+            if (keyword == "invariant" || keyword == "when" || keyword == "urgent" || keyword == "rate")
             {
-                if (this.Accept(prefix))
-                {
-                    return new Behaviour { Kind = prefix, Text = this.Bracketed(), Parts = new[] { this.Unary() } };
-                }
+                this.Accept(keyword);
+                return new Behaviour { Kind = keyword, Text = this.Bracketed(), Parts = new[] { this.Unary() } };
             }
             if (this.Accept("stop"))
             {
                 return new Behaviour { Kind = "stop" };
             }
+            var name = this.Name("Behaviour");
             int start = this.position;
-            var behaviour = new Behaviour { Kind = "action", Text = this.Name("behaviour"), Parts = new Behaviour[1], Weights = new[] { 1.0 }, Assignments = new[] { this.AssignmentsIfAny() } };
-            if (behaviour.Assignments[0].Count == 0 && this.Accept("("))
+            var behaviour = new Behaviour { Kind = "action", Text = name, Parts = new Behaviour[1], Assignments = new[] { this.Assignments() } };
+            if (this.Accept("("))
             {
                 this.Expect(")");
-                behaviour = new Behaviour { Kind = "call", Text = behaviour.Text };
+                behaviour = new Behaviour { Kind = "call", Text = name };
                 this.calls.Add((behaviour, start));
             }
-            else if (behaviour.Assignments[0].Count == 0 && this.Accept("palt"))
+            else if (this.Accept("palt"))
             {
                 this.Expect("{");
                 var branches = new List<(double Weight, List<(string, string)> Assignments, Behaviour Behaviour)>();
                 while (this.Accept(":"))
                 {
-                    if (!double.TryParse(this.Name("weight"), NumberStyles.Float, CultureInfo.InvariantCulture, out var weight))
+                    if (!double.TryParse(this.Name("Weight"), NumberStyles.Float, CultureInfo.InvariantCulture, out var weight))
                     {
                         throw this.Error("Weight expected.");
                     }
                     this.Expect(":");
-                    var assignments = this.AssignmentsIfAny();
+                    var assignments = this.Assignments();
                     branches.Add((weight, assignments, this.Peek() == ":" || this.Peek() == "}" ? null : this.Sequence()));
                 }
                 this.Expect("}");
@@ -308,7 +254,7 @@ namespace Modest.Language
             return behaviour;
         }
 
-        private List<Behaviour> Branches()
+        private Behaviour[] Branches()
         {
             this.Expect("{");
             var branches = new List<Behaviour>();
@@ -317,10 +263,11 @@ namespace Modest.Language
                 branches.Add(this.Sequence());
             }
             this.Expect("}");
-            return branches;
+            return branches.ToArray();
         }
 
-        private List<(string Variable, string Expression)> AssignmentsIfAny()
+        // The assignments {= x = e, ... =} if they come next.
+        private List<(string Variable, string Expression)> Assignments()
         {
             var assignments = new List<(string Variable, string Expression)>();
             if (this.Accept("{="))
@@ -330,11 +277,10 @@ namespace Modest.Language
                     int equals = assignment.IndexOf('=');
                     if (equals < 0)
                     {
-                        throw this.Error("'=' expected in assignment \"" + assignment + "\".");
+                        throw this.Error("'=' expected in \"" + assignment.Trim() + "\".");
                     }
                     assignments.Add((assignment.Substring(0, equals).Trim(), Normalise(assignment.Substring(equals + 1))));
                 }
-                this.position += 2;
             }
             return assignments;
         }
@@ -355,7 +301,7 @@ namespace Modest.Language
             return Normalise(this.text.Substring(start, this.position - start - 1));
         }
 
-        // The text up to the given end, which is not taken.
+        // The text up to the given end, which is passed.
         private string Until(string end)
         {
             int found = this.text.IndexOf(end, this.position);
@@ -365,16 +311,16 @@ namespace Modest.Language
                 throw this.Error("'" + end + "' expected.");
             }
             var result = this.text.Substring(this.position, found - this.position);
-            this.position = found;
+            this.position = found + end.Length;
             return result;
         }
 
         private string Name(string what)
         {
             var word = this.Peek();
-            if (!Word.IsMatch(word))
+            if (!Regex.IsMatch(word, @"^[\w.]+$"))
             {
-                throw this.Error(char.ToUpper(what[0]) + what.Substring(1) + " expected.");
+                throw this.Error(what + " expected.");
             }
             this.position += word.Length;
             return word;
@@ -384,13 +330,7 @@ namespace Modest.Language
         private string Peek()
         {
             this.position += Space.Match(this.text, this.position).Length;
-            var word = Word.Match(this.text, this.position);
-            if (word.Success)
-            {
-                return word.Value;
-            }
-            var rest = this.text.Substring(this.position);
-            return new[] { "::", "{=" }.FirstOrDefault(rest.StartsWith) ?? rest.Substring(0, Math.Min(1, rest.Length));
+            return Word.Match(this.text, this.position).Value;
         }
 
         private bool Accept(string symbol)
@@ -411,25 +351,14 @@ namespace Modest.Language
             }
         }
 
-        private SyntaxException Error(string message)
+        private ModelException Error(string message)
         {
-            return new SyntaxException(message, this.text.Substring(0, this.position).Count(c => c == '\n') + 1);
+            return new ModelException(message, this.text.Substring(0, this.position).Count(c => c == '\n') + 1);
         }
 
         private static string Normalise(string expression)
         {
             return Regex.Replace(expression.Trim(), @"\s+", " ");
-        }
-
-        public sealed class SyntaxException : Exception
-        {
-            public SyntaxException(string message, int line)
-                : base(message)
-            {
-                this.Line = line;
-            }
-
-            public int Line { get; }
         }
     }
 }

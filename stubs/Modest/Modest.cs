@@ -1,5 +1,6 @@
 // Stand-in for the Modest Toolset's Modest.dll: configuration, components, parameters and the command line.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -14,13 +15,7 @@ namespace Modest
 {
     public static class Utilities
     {
-        public static bool IsRunningOnUnixOrMac
-        {
-            get
-            {
-                return !OperatingSystem.IsWindows();
-            }
-        }
+        public static bool IsRunningOnUnixOrMac => !OperatingSystem.IsWindows();
 
         public static string FindExecutableOnUnixOrMac(string name)
         {
@@ -31,7 +26,7 @@ namespace Modest
 
     public static class Configuration
     {
-        private static readonly Dictionary<string, ConfigurationSection> sections = new Dictionary<string, ConfigurationSection>();
+        private static readonly Dictionary<string, Hashtable> sections = new Dictionary<string, Hashtable>();
 
         public static void Initialize(string name, string path)
         {
@@ -56,29 +51,14 @@ namespace Modest
             }
         }
 
-        public static ConfigurationSection Get(string section)
+        // The section as a table that answers null for a key it lacks.
+        public static Hashtable Get(string section)
         {
             if (!sections.TryGetValue(section, out var result))
             {
-                sections[section] = result = new ConfigurationSection();
+                sections[section] = result = new Hashtable();
             }
             return result;
-        }
-    }
-
-    // One section of the ini file; a key it lacks reads as null.
-    public sealed class ConfigurationSection : Dictionary<string, string>
-    {
-        public new string this[string key]
-        {
-            get
-            {
-                return this.TryGetValue(key, out var value) ? value : null;
-            }
-            set
-            {
-                base[key] = value;
-            }
         }
     }
 
@@ -116,20 +96,11 @@ namespace Modest
         {
         }
 
-        public string Error
-        {
-            get
-            {
-                return this.errors.Count == 0 ? null : string.Join(Environment.NewLine, this.errors.Values);
-            }
-        }
+        public string Error => this.errors.Count == 0 ? null : string.Join(Environment.NewLine, this.errors.Values);
 
         public string this[string propertyName]
         {
-            get
-            {
-                return this.errors.TryGetValue(propertyName, out var error) ? error : null;
-            }
+            get => this.errors.TryGetValue(propertyName, out var error) ? error : null;
             set
             {
                 if (value == null)
@@ -179,10 +150,7 @@ namespace Modest
 
         public string Status
         {
-            get
-            {
-                return this.status;
-            }
+            get => this.status;
             set
             {
                 this.status = value;
@@ -199,10 +167,7 @@ namespace Modest
 
         public double Progress
         {
-            get
-            {
-                return this.progress;
-            }
+            get => this.progress;
             set
             {
                 this.progress = value;
@@ -251,13 +216,7 @@ namespace Modest.Modularity
 
         public static Components Instance { get; } = new Components();
 
-        public object this[Guid id]
-        {
-            get
-            {
-                return this.components.TryGetValue(id, out var component) ? component : null;
-            }
-        }
+        public object this[Guid id] => this.components.TryGetValue(id, out var component) ? component : null;
 
         public object GetRequired(Guid id)
         {
@@ -522,13 +481,7 @@ namespace Modest.CommandLine
 
     public static class CommandLineHelper
     {
-        public static string ExecutableName
-        {
-            get
-            {
-                return Assembly.GetEntryAssembly().GetName().Name;
-            }
-        }
+        public static string ExecutableName => Assembly.GetEntryAssembly().GetName().Name;
 
         public static IInputToolchain SelectInputToolchain(string[] files)
         {
