@@ -69,10 +69,7 @@ namespace Modest.Automata
 
         public string[] FileExtensions { get; }
 
-        public IParameterObject GetDefaultInputParameters()
-        {
-            return null;
-        }
+        public IParameterObject GetDefaultInputParameters() => null;
 
         public IModel Load(IParameterObject parameters, Stream[] streams, IEnumerable<string> fileNames, OperationState state, IOutputHandler errors)
         {
@@ -110,14 +107,12 @@ namespace Modest.Automata
 
     public static class Expressions
     {
-        // The parts that are not null joined, or null when there are none.
         public static string Join(string separator, IEnumerable<string> parts)
         {
             var given = parts.Where(part => part != null).ToList();
             return given.Count == 0 ? null : string.Join(separator, given);
         }
 
-        // The parts of a text split at the separator outside brackets.
         public static IEnumerable<string> Split(string text, char separator)
         {
             int depth = 0, start = 0;
@@ -152,10 +147,7 @@ namespace Modest.Automata
     [Guid("34F6DA68-FAC7-4984-B419-6D891B85FFB7")]
     public sealed class DotExport : IExportConversion
     {
-        public IParameterObject GetDefaultConversionParameters()
-        {
-            return new DotParameters();
-        }
+        public IParameterObject GetDefaultConversionParameters() => new DotParameters();
 
         public bool Export(IParameterObject parameters, IModel model, Stream stream, OperationState state, IOutputHandler errors)
         {
@@ -198,21 +190,12 @@ namespace Modest.Automata
             return true;
         }
 
-        private static string Wrap(string keyword, string expression)
-        {
-            return expression == null ? null : keyword + "(" + expression + ")";
-        }
+        private static string Wrap(string keyword, string expression) => expression == null ? null : keyword + "(" + expression + ")";
 
-        private static string Assignments(Branch branch)
-        {
-            return branch.Assignments.Count == 0 ? null : "{= " + string.Join(", ", branch.Assignments.Select(x => x.Variable + " = " + x.Expression)) + " =}";
-        }
+        private static string Assignments(Branch branch) => branch.Assignments.Count == 0 ? null : "{= " + string.Join(", ", branch.Assignments.Select(x => x.Variable + " = " + x.Expression)) + " =}";
 
-        // A quoted dot label of the given lines, those that are null left out.
-        private static string Label(params string[] lines)
-        {
-            return "\"" + string.Join("\\n", lines.Where(line => line != null).Select(line => line.Replace("\\", "\\\\").Replace("\"", "\\\""))) + "\"";
-        }
+        // A quoted dot label of the lines that are not null.
+        private static string Label(params string[] lines) => "\"" + string.Join("\\n", lines.Where(line => line != null).Select(line => line.Replace("\\", "\\\\").Replace("\"", "\\\""))) + "\"";
     }
 
     [Guid("938E85C2-166C-4F42-BD1A-AF9B3F6608FC")]
@@ -220,47 +203,38 @@ namespace Modest.Automata
     {
         private static readonly Regex DiscreteUniform = new Regex(@"^\s*DiscreteUniform\s*\(\s*(-?\d+)\s*,\s*(-?\d+)\s*\)\s*$");
 
-        public IParameterObject GetDefaultParameters()
-        {
-            return null;
-        }
+        public IParameterObject GetDefaultParameters() => null;
 
         public IModel Transform(IParameterObject parameters, IModel model, OperationState state, IOutputHandler errors)
         {
             state.Status = "Unrolling distributions...";
             foreach (var edge in ((Network)model).Automata.SelectMany(automaton => automaton.Locations).SelectMany(location => location.Edges))
             {
-                for (int i = 0; i < edge.Branches.Count; i++)
-                {
-                    var branch = edge.Branches[i];
-                    int index = branch.Assignments.FindIndex(x => DiscreteUniform.IsMatch(x.Expression));
-                    if (index < 0)
-                    {
-                        continue;
-                    }
-                    var match = DiscreteUniform.Match(branch.Assignments[index].Expression);
-                    int low = int.Parse(match.Groups[1].Value), high = int.Parse(match.Groups[2].Value);
-                    edge.Branches.RemoveAt(i);
-                    for (int value = high; value >= low; value--)
-                    {
-                        var assignments = branch.Assignments.ToList();
-                        assignments[index] = (assignments[index].Variable, value.ToString());
-                        edge.Branches.Insert(i, new Branch { Probability = branch.Probability / (high - low + 1), Assignments = assignments, Target = branch.Target });
-                    }
-                    i--;
-                }
+                var branches = edge.Branches.SelectMany(Expand).ToList();
+                edge.Branches.Clear();
+                edge.Branches.AddRange(branches);
             }
             return model;
+        }
+
+        // One branch for each value of the first DiscreteUniform, each unrolled in turn.
+        private static IEnumerable<Branch> Expand(Branch branch)
+        {
+            int index = branch.Assignments.FindIndex(x => DiscreteUniform.IsMatch(x.Expression));
+            if (index < 0)
+            {
+                return new[] { branch };
+            }
+            var match = DiscreteUniform.Match(branch.Assignments[index].Expression);
+            int low = int.Parse(match.Groups[1].Value), count = int.Parse(match.Groups[2].Value) - low + 1;
+            return Enumerable.Range(low, count).SelectMany(value => Expand(new Branch { Probability = branch.Probability / count, Assignments = branch.Assignments.Select((x, i) => i == index ? (x.Variable, value.ToString()) : x).ToList(), Target = branch.Target }));
         }
     }
 
     [Guid("44BFD4AE-505E-4C93-AB6C-F74C6301C1E7")]
     public sealed class Flatten : ITransformation
     {
-        public IParameterObject GetDefaultParameters()
-        {
-            return null;
-        }
+        public IParameterObject GetDefaultParameters() => null;
 
         public IModel Transform(IParameterObject parameters, IModel model, OperationState state, IOutputHandler errors)
         {
@@ -315,7 +289,7 @@ namespace Modest.Automata
                     {
                         branches = (from b in branches
                                     from e in edges[k].Branches
-                                    select (new Branch { Probability = b.Branch.Probability * e.Probability, Assignments = b.Branch.Assignments.Concat(e.Assignments).ToList() }, With(b.Target, movers[k], e.Target))).ToList();
+                                    select (new Branch { Probability = b.Branch.Probability * e.Probability, Assignments = b.Branch.Assignments.Concat(e.Assignments).ToList() }, b.Target.Select((part, j) => j == movers[k] ? e.Target : part).ToArray())).ToList();
                     }
                     foreach (var (branch, target) in branches)
                     {
@@ -325,16 +299,7 @@ namespace Modest.Automata
                     source.Edges.Add(edge);
                 }
             }
-            var network = new Network();
-            network.Automata.Add(product);
-            return network;
-        }
-
-        private static Location[] With(Location[] parts, int index, Location location)
-        {
-            var result = (Location[])parts.Clone();
-            result[index] = location;
-            return result;
+            return new Network { Automata = { product } };
         }
     }
 
@@ -346,10 +311,7 @@ namespace Modest.Automata
     [Guid("10D9051D-FA26-468F-B138-60F26C729037")]
     public sealed class Sta : ITransformation
     {
-        public IParameterObject GetDefaultParameters()
-        {
-            return new StaParameters();
-        }
+        public IParameterObject GetDefaultParameters() => new StaParameters();
 
         public IModel Transform(IParameterObject parameters, IModel model, OperationState state, IOutputHandler errors)
         {

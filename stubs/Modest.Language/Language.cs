@@ -17,10 +17,7 @@ namespace Modest.Language
         {
         }
 
-        protected override void Read(string text, Network network)
-        {
-            network.Automata.AddRange(new Parser(text).ParseModel().Select(Explore));
-        }
+        protected override void Read(string text, Network network) => network.Automata.AddRange(new Parser(text).ParseModel().Select(Explore));
 
         // The automaton whose locations are the behaviours still to do, found from the initial one.
         private static Automaton Explore(Behaviour initial)
@@ -64,20 +61,14 @@ namespace Modest.Language
         // The expression, the process or the action.
         public string Text;
 
-        // The parts; for an action the behaviour after each branch, null when finished.
         public Behaviour[] Parts;
 
-        // For an action: palt or not, and the weight and assignments of each branch.
+        // For an action: palt or not, and each branch with the behaviour after it, null when finished.
         public bool Palt;
 
-        public double[] Weights = { 1 };
+        public List<(double Weight, List<(string Variable, string Expression)> Assignments, Behaviour Next)> Branches;
 
-        public List<(string Variable, string Expression)>[] Assignments;
-
-        public static Behaviour Sequence(Behaviour first, Behaviour second)
-        {
-            return first == null ? second : new Behaviour { Kind = ";", Parts = new[] { first, second } };
-        }
+        public static Behaviour Sequence(Behaviour first, Behaviour second) => first == null ? second : new Behaviour { Kind = ";", Parts = new[] { first, second } };
 
         public string Invariant()
         {
@@ -101,8 +92,8 @@ namespace Modest.Language
             {
                 case "action":
                     var edge = new Edge { Action = this.Text };
-                    edge.Branches.AddRange(this.Weights.Select((weight, k) => new Branch { Probability = weight / this.Weights.Sum(), Assignments = this.Assignments[k].ToList() }));
-                    return new[] { (edge, this.Parts) };
+                    edge.Branches.AddRange(this.Branches.Select(b => new Branch { Probability = b.Weight / this.Branches.Sum(c => c.Weight), Assignments = b.Assignments.ToList() }));
+                    return new[] { (edge, this.Branches.Select(b => b.Next).ToArray()) };
                 case "stop":
                     return new (Edge, Behaviour[])[0];
                 case "alt":
@@ -122,7 +113,6 @@ namespace Modest.Language
             }
         }
 
-        // The behaviour written back in Modest.
         public override string ToString()
         {
             switch (this.Kind)
@@ -137,8 +127,8 @@ namespace Modest.Language
                 case "stop":
                     return "stop";
                 case "action":
-                    var branches = this.Parts.Select((part, k) => ":" + this.Weights[k].ToString(CultureInfo.InvariantCulture) + ":" + Write(this.Assignments[k]) + (part == null ? string.Empty : " " + part) + " ");
-                    return this.Text + (this.Palt ? " palt { " + string.Concat(branches) + "}" : Write(this.Assignments[0]));
+                    var branches = this.Branches.Select(b => ":" + b.Weight.ToString(CultureInfo.InvariantCulture) + ":" + Write(b.Assignments) + (b.Next == null ? string.Empty : " " + b.Next) + " ");
+                    return this.Text + (this.Palt ? " palt { " + string.Concat(branches) + "}" : Write(this.Branches[0].Assignments));
                 default:
                     return this.Kind + "(" + this.Text + ") " + this.Parts[0];
             }
@@ -159,10 +149,7 @@ namespace Modest.Language
         private readonly List<(Behaviour Call, int Position)> calls = new List<(Behaviour Call, int Position)>();
         private int position;
 
-        public Parser(string text)
-        {
-            this.text = text;
-        }
+        public Parser(string text) => this.text = text;
 
         public List<Behaviour> ParseModel()
         {
@@ -175,9 +162,7 @@ namespace Modest.Language
                 else if (this.Accept("process"))
                 {
                     string name = this.Name("Process name");
-                    this.Expect("(");
-                    this.Expect(")");
-                    this.Expect("{");
+                    this.Expect("(", ")", "{");
                     this.processes[name] = this.Sequence();
                     this.Expect("}");
                 }
@@ -224,7 +209,7 @@ namespace Modest.Language
             }
             var name = this.Name("Behaviour");
             int start = this.position;
-            var behaviour = new Behaviour { Kind = "action", Text = name, Parts = new Behaviour[1], Assignments = new[] { this.Assignments() } };
+            var behaviour = new Behaviour { Kind = "action", Text = name, Branches = new() { (1, this.Assignments(), null) } };
             if (this.Accept("("))
             {
                 this.Expect(")");
@@ -234,7 +219,8 @@ namespace Modest.Language
             else if (this.Accept("palt"))
             {
                 this.Expect("{");
-                var branches = new List<(double Weight, List<(string, string)> Assignments, Behaviour Behaviour)>();
+                behaviour.Palt = true;
+                behaviour.Branches.Clear();
                 while (this.Accept(":"))
                 {
                     if (!double.TryParse(this.Name("Weight"), NumberStyles.Float, CultureInfo.InvariantCulture, out var weight))
@@ -243,13 +229,9 @@ namespace Modest.Language
                     }
                     this.Expect(":");
                     var assignments = this.Assignments();
-                    branches.Add((weight, assignments, this.Peek() == ":" || this.Peek() == "}" ? null : this.Sequence()));
+                    behaviour.Branches.Add((weight, assignments, this.Peek() == ":" || this.Peek() == "}" ? null : this.Sequence()));
                 }
                 this.Expect("}");
-                behaviour.Palt = true;
-                behaviour.Weights = branches.Select(b => b.Weight).ToArray();
-                behaviour.Assignments = branches.Select(b => b.Assignments).ToArray();
-                behaviour.Parts = branches.Select(b => b.Behaviour).ToArray();
             }
             return behaviour;
         }
@@ -266,7 +248,6 @@ namespace Modest.Language
             return branches.ToArray();
         }
 
-        // The assignments {= x = e, ... =} if they come next.
         private List<(string Variable, string Expression)> Assignments()
         {
             var assignments = new List<(string Variable, string Expression)>();
@@ -285,7 +266,6 @@ namespace Modest.Language
             return assignments;
         }
 
-        // The expression between brackets, with its white space folded.
         private string Bracketed()
         {
             this.Expect("(");
@@ -301,7 +281,6 @@ namespace Modest.Language
             return Normalise(this.text.Substring(start, this.position - start - 1));
         }
 
-        // The text up to the given end, which is passed.
         private string Until(string end)
         {
             int found = this.text.IndexOf(end, this.position);
@@ -326,7 +305,6 @@ namespace Modest.Language
             return word;
         }
 
-        // The next word or symbol, white space and comments skipped.
         private string Peek()
         {
             this.position += Space.Match(this.text, this.position).Length;
@@ -343,22 +321,16 @@ namespace Modest.Language
             return true;
         }
 
-        private void Expect(string symbol)
+        private void Expect(params string[] symbols)
         {
-            if (!this.Accept(symbol))
+            foreach (var symbol in symbols.Where(symbol => !this.Accept(symbol)))
             {
                 throw this.Error("'" + symbol + "' expected.");
             }
         }
 
-        private ModelException Error(string message)
-        {
-            return new ModelException(message, this.text.Substring(0, this.position).Count(c => c == '\n') + 1);
-        }
+        private ModelException Error(string message) => new ModelException(message, this.text.Substring(0, this.position).Count(c => c == '\n') + 1);
 
-        private static string Normalise(string expression)
-        {
-            return Regex.Replace(expression.Trim(), @"\s+", " ");
-        }
+        private static string Normalise(string expression) => Regex.Replace(expression.Trim(), @"\s+", " ");
     }
 }

@@ -54,9 +54,6 @@ namespace Modest.Uppaal
             }
         }
 
-        private static string Label(XElement element, string kind)
-        {
-            return element.Elements("label").Where(label => (string)label.Attribute("kind") == kind).Select(label => label.Value.Trim()).FirstOrDefault();
-        }
+        private static string Label(XElement element, string kind) => element.Elements("label").Where(label => (string)label.Attribute("kind") == kind).Select(label => label.Value.Trim()).FirstOrDefault();
     }
 }

@@ -35,14 +35,14 @@ namespace Modest
             {
                 return;
             }
-            var section = Get(string.Empty);
+            var section = new Hashtable();
             foreach (var rawLine in File.ReadAllLines(path))
             {
                 var line = rawLine.Split(';')[0].Trim();
                 int equals = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
-                    section = Get(line.Substring(1, line.Length - 2).Trim());
+                    sections[line.Substring(1, line.Length - 2).Trim()] = section = new Hashtable();
                 }
                 else if (equals > 0)
                 {
@@ -52,14 +52,7 @@ namespace Modest
         }
 
         // The section as a table that answers null for a key it lacks.
-        public static Hashtable Get(string section)
-        {
-            if (!sections.TryGetValue(section, out var result))
-            {
-                sections[section] = result = new Hashtable();
-            }
-            return result;
-        }
+        public static Hashtable Get(string section) => sections.TryGetValue(section, out var result) ? result : new Hashtable();
     }
 
     public interface IModel
@@ -72,10 +65,7 @@ namespace Modest
 
     public static class ParameterObjectExtensions
     {
-        public static void SetValue(this IParameterObject parameters, string name, object value)
-        {
-            TypeDescriptor.GetProperties(parameters)[name].SetValue(parameters, value);
-        }
+        public static void SetValue(this IParameterObject parameters, string name, object value) => TypeDescriptor.GetProperties(parameters)[name].SetValue(parameters, value);
     }
 
     [Serializable]
@@ -87,10 +77,7 @@ namespace Modest
         {
         }
 
-        protected ParameterObject(IParameterObject other)
-        {
-            this.Load(other);
-        }
+        protected ParameterObject(IParameterObject other) => this.Load(other);
 
         protected ParameterObject(SerializationInfo information, StreamingContext context)
         {
@@ -182,22 +169,12 @@ namespace Modest
             }
         }
 
-        public void MarkCompleted()
-        {
-            this.Progress = 1;
-        }
+        public void MarkCompleted() => this.Progress = 1;
 
         public OperationState[] Bind(params int[] weights)
         {
             double total = weights.Sum();
-            double offset = 0;
-            var children = new OperationState[weights.Length];
-            for (int i = 0; i < weights.Length; i++)
-            {
-                children[i] = new OperationState(this.CancellationToken, this.interval) { parent = this, offset = offset, weight = weights[i] / total };
-                offset += weights[i] / total;
-            }
-            return children;
+            return weights.Select((weight, i) => new OperationState(this.CancellationToken, this.interval) { parent = this, offset = weights.Take(i).Sum() / total, weight = weight / total }).ToArray();
         }
 
         private void Report()
@@ -218,15 +195,9 @@ namespace Modest.Modularity
 
         public object this[Guid id] => this.components.TryGetValue(id, out var component) ? component : null;
 
-        public object GetRequired(Guid id)
-        {
-            return this[id] ?? throw new MissingComponentException(id);
-        }
+        public object GetRequired(Guid id) => this[id] ?? throw new MissingComponentException(id);
 
-        public IEnumerable<T> GetComponents<T>()
-        {
-            return this.components.Values.OfType<T>();
-        }
+        public IEnumerable<T> GetComponents<T>() => this.components.Values.OfType<T>();
 
         public void LoadPlugin(string fileName)
         {
@@ -293,10 +264,7 @@ namespace Modest.Modularity
     {
         private readonly Guid[] steps;
 
-        public TransformationGraph(params Guid[] steps)
-        {
-            this.steps = steps.Where(step => step != Guid.Empty).ToArray();
-        }
+        public TransformationGraph(params Guid[] steps) => this.steps = steps.Where(step => step != Guid.Empty).ToArray();
 
         public Func<Guid, IParameterObject> GetDefaultParameters()
         {
@@ -324,10 +292,7 @@ namespace Modest.Modularity
             return new[] { model };
         }
 
-        private static ITransformation Step(Guid step)
-        {
-            return (ITransformation)Components.Instance.GetRequired(step);
-        }
+        private static ITransformation Step(Guid step) => (ITransformation)Components.Instance.GetRequired(step);
     }
 }
 
@@ -336,10 +301,7 @@ namespace Modest.CommandLine
     [AttributeUsage(AttributeTargets.Property)]
     public sealed class ParameterAttribute : Attribute
     {
-        public ParameterAttribute(string name)
-        {
-            this.Name = name;
-        }
+        public ParameterAttribute(string name) => this.Name = name;
 
         public string Name { get; }
 
@@ -350,7 +312,6 @@ namespace Modest.CommandLine
         public int Index { get; set; }
     }
 
-    // Marks a Guid parameter that names an input toolchain.
     [AttributeUsage(AttributeTargets.Property)]
     public sealed class InputToolchainAttribute : Attribute
     {
@@ -387,7 +348,7 @@ namespace Modest.CommandLine
                 {
                     throw new ParsingException("Unknown option \"" + arg + "\".");
                 }
-                foreach (var (property, parameter) in this.parameters.Where(p => p.Parameter.Name == option.Parameter.Name))
+                foreach (var (property, _) in this.parameters.Where(p => p.Parameter.Name == option.Parameter.Name))
                 {
                     if (property.PropertyType == typeof(bool))
                     {
@@ -399,7 +360,7 @@ namespace Modest.CommandLine
                     }
                     else
                     {
-                        throw new ParsingException("Option \"" + arg + "\" needs a value" + (parameter.Placeholder == null ? "." : " for <" + parameter.Placeholder + ">."));
+                        throw new ParsingException("Option \"" + arg + "\" needs a value.");
                     }
                 }
             }
@@ -414,7 +375,7 @@ namespace Modest.CommandLine
             Console.WriteLine("Usage: " + CommandLineHelper.ExecutableName + " [options]" + (rest == null ? string.Empty : " <" + rest.Placeholder + ">"));
             var options = from p in this.parameters
                           where p.Parameter.Name != null && p.Parameter.Index == 0
-                          let placeholders = from q in this.parameters where q.Parameter.Name == p.Parameter.Name select Placeholder(q.Property, q.Parameter)
+                          let placeholders = from q in this.parameters where q.Parameter.Name == p.Parameter.Name && q.Parameter.Placeholder != null select " <" + q.Parameter.Placeholder + ">"
                           select new
                           {
                               Text = "--" + p.Parameter.Name + (p.Parameter.Shortcut == null ? string.Empty : ", -" + p.Parameter.Shortcut) + string.Concat(placeholders),
@@ -433,15 +394,6 @@ namespace Modest.CommandLine
             }
         }
 
-        private static string Placeholder(PropertyInfo property, ParameterAttribute parameter)
-        {
-            if (property.IsDefined(typeof(InputToolchainAttribute)))
-            {
-                return " <" + string.Join("|", Components.Instance.GetComponents<IInputToolchain>().Select(toolchain => toolchain.Name)) + ">";
-            }
-            return parameter.Placeholder == null ? string.Empty : " <" + parameter.Placeholder + ">";
-        }
-
         private static object Convert(PropertyInfo property, string value)
         {
             if (!property.IsDefined(typeof(InputToolchainAttribute)))
@@ -449,15 +401,7 @@ namespace Modest.CommandLine
                 return TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(value);
             }
             var toolchain = Components.Instance.GetComponents<IInputToolchain>().FirstOrDefault(t => t.Name == value);
-            if (toolchain != null)
-            {
-                return toolchain.GetType().GUID;
-            }
-            if (Guid.TryParse(value, out var id))
-            {
-                return id;
-            }
-            throw new ParsingException("Unknown input formalism \"" + value + "\".");
+            return toolchain?.GetType().GUID ?? (Guid.TryParse(value, out var id) ? id : throw new ParsingException("Unknown input formalism \"" + value + "\"."));
         }
 
         public sealed class ParsingException : Exception
@@ -473,10 +417,7 @@ namespace Modest.CommandLine
     {
         public static ConsoleOutputHandler Instance { get; } = new ConsoleOutputHandler();
 
-        public void Error(string message)
-        {
-            Console.Error.WriteLine("Error: " + message);
-        }
+        public void Error(string message) => Console.Error.WriteLine("Error: " + message);
     }
 
     public static class CommandLineHelper
@@ -493,7 +434,7 @@ namespace Modest.CommandLine
             var toolchain = Components.Instance.GetComponents<IInputToolchain>().FirstOrDefault(t => files.All(file => t.FileExtensions.Contains(Path.GetExtension(file).ToLowerInvariant())));
             if (toolchain == null)
             {
-                Console.Error.WriteLine("Error: No input formalism known for the extension of \"" + string.Join("\", \"", files) + "\"; use --input to choose one.");
+                Console.Error.WriteLine("Error: No input formalism reads these files; use --input to choose one.");
             }
             return toolchain;
         }
@@ -541,26 +482,8 @@ namespace Modest.CommandLine
             }
         }
 
-        public static bool CanWriteFile(string path)
-        {
-            try
-            {
-                if (File.Exists(path))
-                {
-                    File.Open(path, FileMode.Open, FileAccess.Write).Dispose();
-                    return true;
-                }
-                return Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(path)));
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }
+        public static bool CanWriteFile(string path) => Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(path)));
 
-        public static void BindToConsole(OperationState state)
-        {
-            state.Changed += (sender, e) => Console.Error.WriteLine("[{0,3}%] {1}", (int)(state.Progress * 100), state.Status);
-        }
+        public static void BindToConsole(OperationState state) => state.Changed += (sender, e) => Console.Error.WriteLine("[{0,3}%] {1}", (int)(state.Progress * 100), state.Status);
     }
 }
