@@ -1,9 +1,5 @@
 // Stand-in for the Modest Toolset's Modest.Automaton.dll: the automata model, its dot export and transformations.
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -13,16 +9,49 @@ namespace Modest.Automata
 {
     public sealed class Network : IModel
     {
-        public List<Automaton> Automata { get; } = new List<Automaton>();
+        public List<Automaton> Automata { get; } = new();
     }
 
     public sealed class Automaton
     {
         public string Name { get; set; }
 
-        public List<Location> Locations { get; } = new List<Location>();
+        public List<Location> Locations { get; } = new();
 
         public Location Initial { get; set; }
+
+        // The automaton of the states reachable from the initial one, each a location named by its label; null when cancelled.
+        public static Automaton Explore<T>(string name, T initial, Func<T, string> label, Func<T, string> invariant, Func<T, IEnumerable<(Edge Edge, T[] Targets)>> moves, CancellationToken cancellation)
+        {
+            var automaton = new Automaton { Name = name };
+            var found = new Dictionary<string, Location>();
+            var queue = new Queue<(Location Location, T State)>();
+            Func<T, Location> get = state =>
+            {
+                string text = label(state);
+                if (!found.TryGetValue(text, out var location))
+                {
+                    found[text] = location = new Location { Label = text, Invariant = invariant(state) };
+                    automaton.Locations.Add(location);
+                    queue.Enqueue((location, state));
+                }
+                return location;
+            };
+            automaton.Initial = get(initial);
+            while (queue.Count > 0 && !cancellation.IsCancellationRequested)
+            {
+                var (location, state) = queue.Dequeue();
+                foreach (var (edge, targets) in moves(state))
+                {
+                    for (int k = 0; k < targets.Length; k++)
+                    {
+                        edge.Branches[k].Target = get(targets[k]);
+                    }
+                    location.Edges.Add(edge);
+                }
+            }
+            return cancellation.IsCancellationRequested ? null : automaton;
+        }
     }
 
     public sealed class Location
@@ -31,7 +60,7 @@ namespace Modest.Automata
 
         public string Invariant { get; set; }
 
-        public List<Edge> Edges { get; } = new List<Edge>();
+        public List<Edge> Edges { get; } = new();
     }
 
     public sealed class Edge
@@ -44,14 +73,14 @@ namespace Modest.Automata
 
         public string Rate { get; set; }
 
-        public List<Branch> Branches { get; } = new List<Branch>();
+        public List<Branch> Branches { get; } = new();
     }
 
     public sealed class Branch
     {
         public double Probability { get; set; } = 1;
 
-        public List<(string Variable, string Expression)> Assignments { get; set; } = new List<(string Variable, string Expression)>();
+        public List<(string Variable, string Expression)> Assignments { get; set; } = new();
 
         public Location Target { get; set; }
     }
@@ -240,66 +269,41 @@ namespace Modest.Automata
         {
             state.Status = "Flattening...";
             var automata = ((Network)model).Automata;
-            var shared = automata.SelectMany(automaton => automaton.Locations.SelectMany(location => location.Edges).Select(edge => edge.Action).Where(action => action != "tau").Distinct())
-                .GroupBy(action => action).Where(group => group.Count() > 1).Select(group => group.Key).ToHashSet();
-            var product = new Automaton { Name = string.Join(" || ", automata.Select(automaton => automaton.Name)) };
-            var states = new Dictionary<string, (Location Location, Location[] Parts)>();
-            var queue = new Queue<(Location Location, Location[] Parts)>();
-            Func<Location[], Location> get = parts =>
+            var alphabets = automata.Select(automaton => automaton.Locations.SelectMany(location => location.Edges).Select(edge => edge.Action).ToHashSet()).ToList();
+            var product = Automaton.Explore(string.Join(" || ", automata.Select(automaton => automaton.Name)), automata.Select(automaton => automaton.Initial).ToArray(), parts => string.Join(" || ", parts.Select(part => part.Label)), parts => Expressions.Join(" && ", parts.Select(part => part.Invariant)), parts => Moves(parts, alphabets), state.CancellationToken);
+            if (product == null)
             {
-                string label = string.Join(" || ", parts.Select(part => part.Label));
-                if (!states.TryGetValue(label, out var found))
-                {
-                    found = (new Location { Label = label, Invariant = Expressions.Join(" && ", parts.Select(part => part.Invariant)) }, parts);
-                    states[label] = found;
-                    product.Locations.Add(found.Location);
-                    queue.Enqueue(found);
-                }
-                return found.Location;
-            };
-            product.Initial = get(automata.Select(automaton => automaton.Initial).ToArray());
-            while (queue.Count > 0)
-            {
-                if (state.CancellationToken.IsCancellationRequested)
-                {
-                    errors.Error("Operation cancelled.");
-                    return null;
-                }
-                var (source, parts) = queue.Dequeue();
-                var moves = new List<(int[] Movers, Edge[] Edges)>();
-                for (int i = 0; i < parts.Length; i++)
-                {
-                    moves.AddRange(from edge in parts[i].Edges where !shared.Contains(edge.Action) select (new[] { i }, new[] { edge }));
-                }
-                foreach (var action in shared)
-                {
-                    var movers = Enumerable.Range(0, parts.Length).Where(i => automata[i].Locations.Any(l => l.Edges.Any(e => e.Action == action))).ToArray();
-                    var combinations = new List<Edge[]> { new Edge[0] };
-                    foreach (int i in movers)
-                    {
-                        combinations = (from c in combinations from e in parts[i].Edges where e.Action == action select c.Append(e).ToArray()).ToList();
-                    }
-                    moves.AddRange(combinations.Select(c => (movers, c)));
-                }
-                foreach (var (movers, edges) in moves)
-                {
-                    var edge = new Edge { Action = edges[0].Action, Guard = Expressions.Join(" && ", edges.Select(e => e.Guard)), Deadline = Expressions.Join(" && ", edges.Select(e => e.Deadline)), Rate = Expressions.Join(" * ", edges.Select(e => e.Rate)) };
-                    var branches = new List<(Branch Branch, Location[] Target)> { (new Branch(), parts) };
-                    for (int k = 0; k < movers.Length; k++)
-                    {
-                        branches = (from b in branches
-                                    from e in edges[k].Branches
-                                    select (new Branch { Probability = b.Branch.Probability * e.Probability, Assignments = b.Branch.Assignments.Concat(e.Assignments).ToList() }, b.Target.Select((part, j) => j == movers[k] ? e.Target : part).ToArray())).ToList();
-                    }
-                    foreach (var (branch, target) in branches)
-                    {
-                        branch.Target = get(target);
-                        edge.Branches.Add(branch);
-                    }
-                    source.Edges.Add(edge);
-                }
+                errors.Error("Operation cancelled.");
+                return null;
             }
             return new Network { Automata = { product } };
+        }
+
+        // An edge moves alone, or with one edge of its action from every other automaton that has it, led by the first of them.
+        private static IEnumerable<(Edge Edge, Location[][] Targets)> Moves(Location[] parts, List<HashSet<string>> alphabets)
+        {
+            for (int i = 0; i < parts.Length; i++)
+            {
+                foreach (var first in parts[i].Edges)
+                {
+                    var movers = Enumerable.Range(0, parts.Length).Where(j => j == i || (first.Action != "tau" && alphabets[j].Contains(first.Action))).ToArray();
+                    var combinations = movers.Skip(1).Aggregate(new[] { new[] { first } }.AsEnumerable(), (done, j) => from c in done from e in parts[j].Edges where e.Action == first.Action select c.Append(e).ToArray());
+                    foreach (var edges in movers[0] == i ? combinations : new Edge[0][])
+                    {
+                        var edge = new Edge { Action = first.Action, Guard = Expressions.Join(" && ", edges.Select(e => e.Guard)), Deadline = Expressions.Join(" && ", edges.Select(e => e.Deadline)), Rate = Expressions.Join(" * ", edges.Select(e => e.Rate)) };
+                        var branches = new[] { (Branch: new Branch(), Target: parts) }.AsEnumerable();
+                        for (int k = 0; k < movers.Length; k++)
+                        {
+                            int mover = movers[k];
+                            branches = (from b in branches
+                                        from e in edges[k].Branches
+                                        select (new Branch { Probability = b.Branch.Probability * e.Probability, Assignments = b.Branch.Assignments.Concat(e.Assignments).ToList() }, b.Target.Select((part, j) => j == mover ? e.Target : part).ToArray())).ToList();
+                        }
+                        edge.Branches.AddRange(branches.Select(b => b.Branch));
+                        yield return (edge, branches.Select(b => b.Target).ToArray());
+                    }
+                }
+            }
         }
     }
 

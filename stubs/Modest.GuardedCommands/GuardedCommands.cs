@@ -1,6 +1,5 @@
 // Stand-in for the Modest Toolset's Modest.GuardedCommands.dll: reads a subset of guarded commands into automata.
 using System.Globalization;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Modest.Automata;

@@ -1,8 +1,5 @@
 // Stand-in for the Modest Toolset's Modest.Language.dll: reads a subset of Modest into automata.
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Modest.Automata;
@@ -17,39 +14,10 @@ namespace Modest.Language
         {
         }
 
-        protected override void Read(string text, Network network) => network.Automata.AddRange(new Parser(text).ParseModel().Select(Explore));
-
-        // The automaton whose locations are the behaviours still to do, found from the initial one.
-        private static Automaton Explore(Behaviour initial)
+        // The locations are the behaviours still to do, found from the initial one.
+        protected override void Read(string text, Network network)
         {
-            var automaton = new Automaton { Name = initial.ToString() };
-            var found = new Dictionary<string, Location>();
-            var queue = new Queue<(Location Location, Behaviour Behaviour)>();
-            Func<Behaviour, Location> get = behaviour =>
-            {
-                string label = behaviour?.ToString() ?? "stop";
-                if (!found.TryGetValue(label, out var location))
-                {
-                    found[label] = location = new Location { Label = label, Invariant = behaviour?.Invariant() };
-                    automaton.Locations.Add(location);
-                    queue.Enqueue((location, behaviour ?? new Behaviour { Kind = "stop" }));
-                }
-                return location;
-            };
-            automaton.Initial = get(initial);
-            while (queue.Count > 0)
-            {
-                var (location, behaviour) = queue.Dequeue();
-                foreach (var (edge, rests) in behaviour.Moves())
-                {
-                    for (int k = 0; k < rests.Length; k++)
-                    {
-                        edge.Branches[k].Target = get(rests[k]);
-                    }
-                    location.Edges.Add(edge);
-                }
-            }
-            return automaton;
+            network.Automata.AddRange(new Parser(text).ParseModel().Select(initial => Automaton.Explore(initial.ToString(), initial, behaviour => behaviour?.ToString() ?? "stop", behaviour => behaviour?.Invariant(), behaviour => behaviour?.Moves() ?? new (Edge, Behaviour[])[0], CancellationToken.None)));
         }
     }
 
@@ -145,13 +113,13 @@ namespace Modest.Language
         private static readonly Regex Space = new Regex(@"\G(?:\s|//[^\n]*|/\*[\s\S]*?\*/)*");
         private static readonly Regex Word = new Regex(@"\G(?:[\w.]+|::|{=|.?)");
         private readonly string text;
-        private readonly Dictionary<string, Behaviour> processes = new Dictionary<string, Behaviour>();
-        private readonly List<(Behaviour Call, int Position)> calls = new List<(Behaviour Call, int Position)>();
+        private readonly Dictionary<string, Behaviour> processes = new();
+        private readonly List<(Behaviour Call, int Position)> calls = new();
         private int position;
 
         public Parser(string text) => this.text = text;
 
-        public List<Behaviour> ParseModel()
+        public Behaviour[] ParseModel()
         {
             while (true)
             {
@@ -181,7 +149,7 @@ namespace Modest.Language
                 this.position = start;
                 call.Parts = new[] { this.processes.GetValueOrDefault(call.Text) ?? throw this.Error("Unknown process \"" + call.Text + "\".") };
             }
-            return result.ToList();
+            return result;
         }
 
         private Behaviour Sequence()

@@ -1,7 +1,4 @@
 // Stand-in for the Modest Toolset's Modest.Uppaal.dll: reads a subset of Uppaal XML into automata.
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml;
 using System.Xml.Linq;

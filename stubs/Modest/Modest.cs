@@ -1,14 +1,9 @@
 // Stand-in for the Modest Toolset's Modest.dll: configuration, components, parameters and the command line.
-using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using System.Threading;
 using Modest.Modularity;
 
 namespace Modest
@@ -26,17 +21,13 @@ namespace Modest
 
     public static class Configuration
     {
-        private static readonly Dictionary<string, Hashtable> sections = new Dictionary<string, Hashtable>();
+        private static readonly Dictionary<string, Hashtable> sections = new();
 
         public static void Initialize(string name, string path)
         {
             path = path ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), name, name + ".ini");
-            if (!File.Exists(path))
-            {
-                return;
-            }
             var section = new Hashtable();
-            foreach (var rawLine in File.ReadAllLines(path))
+            foreach (var rawLine in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
             {
                 var line = rawLine.Split(';')[0].Trim();
                 int equals = line.IndexOf('=');
@@ -71,7 +62,7 @@ namespace Modest
     [Serializable]
     public abstract class ParameterObject : IParameterObject, ISerializable, IDataErrorInfo
     {
-        private readonly Dictionary<string, string> errors = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> errors = new();
 
         protected ParameterObject()
         {
@@ -90,11 +81,8 @@ namespace Modest
             get => this.errors.TryGetValue(propertyName, out var error) ? error : null;
             set
             {
-                if (value == null)
-                {
-                    this.errors.Remove(propertyName);
-                }
-                else
+                this.errors.Remove(propertyName);
+                if (value != null)
                 {
                     this.errors[propertyName] = value;
                 }
@@ -122,7 +110,7 @@ namespace Modest
         private double weight = 1;
         private string status;
         private double progress;
-        private DateTime lastReport = DateTime.MinValue;
+        private DateTime lastReport;
 
         public OperationState(CancellationToken cancellationToken, int interval)
         {
@@ -189,7 +177,7 @@ namespace Modest.Modularity
 {
     public sealed class Components
     {
-        private readonly Dictionary<Guid, object> components = new Dictionary<Guid, object>();
+        private readonly Dictionary<Guid, object> components = new();
 
         public static Components Instance { get; } = new Components();
 
@@ -219,7 +207,6 @@ namespace Modest.Modularity
     public sealed class MissingComponentException : Exception
     {
         public MissingComponentException(Guid componentId)
-            : base("Missing component " + componentId + ".")
         {
             this.ComponentId = componentId;
         }
