@@ -188,27 +188,26 @@ namespace Modest.Automata
                 var automata = ((Network)model).Automata;
                 for (int a = 0; a < automata.Count; a++)
                 {
-                    var locations = automata[a].Locations;
-                    writer.WriteLine("  subgraph cluster{0} {{\n    label={1};\n    a{0}i [shape=point];\n    a{0}i -> a{0}l{2};", a, Label(automata[a].Name), locations.IndexOf(automata[a].Initial));
+                    var ids = automata[a].Locations.Select((location, i) => (location, i)).ToDictionary(x => x.location, x => "a" + a + "l" + x.i);
+                    writer.WriteLine("  subgraph cluster{0} {{\n    label={1};\n    a{0}i [shape=point];\n    a{0}i -> {2};", a, Label(automata[a].Name), ids[automata[a].Initial]);
                     int point = 0;
-                    foreach (var location in locations)
+                    foreach (var (location, id) in ids)
                     {
-                        string id = "a" + a + "l" + locations.IndexOf(location);
-                        writer.WriteLine("    {0} [label={1}];", id, Label(show.ShowLocationLabels ? location.Label : locations.IndexOf(location).ToString(), show.ShowInvariants ? Wrap("invariant", location.Invariant) : null));
+                        writer.WriteLine("    {0} [label={1}];", id, Label(show.ShowLocationLabels ? location.Label : id.Substring(id.IndexOf('l') + 1), show.ShowInvariants ? Wrap("invariant", location.Invariant) : null));
                         foreach (var edge in location.Edges)
                         {
                             var branch = edge.Branches[0];
                             var lines = new[] { show.ShowGuards ? Wrap("when", edge.Guard) : null, show.ShowDeadlines ? Wrap("urgent", edge.Deadline) : null, show.ShowRates ? Wrap("rate", edge.Rate) : null, edge.Action };
                             if (edge.Branches.Count == 1 && branch.Probability == 1)
                             {
-                                writer.WriteLine("    {0} -> a{1}l{2} [label={3}];", id, a, locations.IndexOf(branch.Target), Label(lines.Append(Assignments(branch)).ToArray()));
+                                writer.WriteLine("    {0} -> {1} [label={2}];", id, ids[branch.Target], Label(lines.Append(Assignments(branch)).ToArray()));
                                 continue;
                             }
                             string pointId = "a" + a + "p" + point++;
                             writer.WriteLine("    {0} [shape=point];\n    {1} -> {0} [arrowhead=none, label={2}];", pointId, id, Label(lines));
                             foreach (var target in edge.Branches)
                             {
-                                writer.WriteLine("    {0} -> a{1}l{2} [label={3}];", pointId, a, locations.IndexOf(target.Target), Label(Math.Round(target.Probability, 4).ToString(CultureInfo.InvariantCulture), Assignments(target)));
+                                writer.WriteLine("    {0} -> {1} [label={2}];", pointId, ids[target.Target], Label(Math.Round(target.Probability, 4).ToString(CultureInfo.InvariantCulture), Assignments(target)));
                             }
                         }
                     }
