@@ -96,18 +96,16 @@ namespace Modest.Executables.Mosta
             var errors = ConsoleOutputHandler.Instance;
 
             // Look up components.
-            var mostaGuid = new Guid(@"BC4B1A96-D777-4482-888B-390E7A456446");
             var staGuid = new Guid(@"10D9051D-FA26-468F-B138-60F26C729037");
-            var janiGuid = new Guid(@"34F6DA68-FAC7-4984-B419-6D891B85FFB7");
-            var mosta = (IInputFormalism)Components.Instance[mostaGuid];
-            var jani = (IExportConversion)Components.Instance[janiGuid];
-            var unrolled = new Guid(@"938E85C2-166C-4F42-BD1A-AF9B3F6608FC");
-            var flattener = new Guid(@"44BFD4AE-505E-4C93-AB6C-F74C6301C1E7");
+            var dotExportGuid = new Guid(@"34F6DA68-FAC7-4984-B419-6D891B85FFB7");
+            var dotExport = (IExportConversion)Components.Instance[dotExportGuid];
+            var unrollGuid = new Guid(@"938E85C2-166C-4F42-BD1A-AF9B3F6608FC");
+            var flattenGuid = new Guid(@"44BFD4AE-505E-4C93-AB6C-F74C6301C1E7");
 
             // Set up transformation graph.
             var transformations = new TransformationGraph(
-                parameters.UnrollDistributions ? unrolled : Guid.Empty,
-                parameters.FlattenModel ? flattener : Guid.Empty,
+                parameters.UnrollDistributions ? unrollGuid : Guid.Empty,
+                parameters.FlattenModel ? flattenGuid : Guid.Empty,
                 staGuid
             );
 
@@ -157,7 +155,7 @@ namespace Modest.Executables.Mosta
                 }
 
                 // Default conversion parameters.
-                IParameterObject conversionParameters = (IParameterObject)jani.GetDefaultConversionParameters();
+                IParameterObject conversionParameters = (IParameterObject)dotExport.GetDefaultConversionParameters();
                 var descriptors = System.ComponentModel.TypeDescriptor.GetProperties(conversionParameters);
                 descriptors["ShowInvariants"].SetValue(conversionParameters, !parameters.HideInvariants);
                 descriptors["ShowLocationLabels"].SetValue(conversionParameters, !parameters.HideLocationLabels);
@@ -166,7 +164,7 @@ namespace Modest.Executables.Mosta
                 descriptors["ShowDeadlines"].SetValue(conversionParameters, !parameters.HideDeadlines);
 
                 // Write dot output.
-                if (!jani.Export(conversionParameters, staModel, dotStream, stepOperationState[2], errors))
+                if (!dotExport.Export(conversionParameters, staModel, dotStream, stepOperationState[2], errors))
                 {
                     return;
                 }
