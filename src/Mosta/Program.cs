@@ -50,7 +50,7 @@ namespace Modest.Executables.Mosta
             catch (MissingComponentException x)
             {
                 Console.Error.WriteLine("Error: Could not load component, check your {0} installation.", Path.GetFileNameWithoutExtension(CommandLineHelper.ExecutableName));
-                Console.Error.WriteLine("       Missing component is {0}.", x.ComponentId.ToString());
+                Console.Error.WriteLine("       Missing component is {0}.", x.ComponentId);
             }
         }
 
@@ -155,7 +155,7 @@ namespace Modest.Executables.Mosta
                 }
 
                 // Default conversion parameters.
-                IParameterObject conversionParameters = (IParameterObject)dotExport.GetDefaultConversionParameters();
+                IParameterObject conversionParameters = dotExport.GetDefaultConversionParameters();
                 var descriptors = System.ComponentModel.TypeDescriptor.GetProperties(conversionParameters);
                 descriptors["ShowInvariants"].SetValue(conversionParameters, !parameters.HideInvariants);
                 descriptors["ShowLocationLabels"].SetValue(conversionParameters, !parameters.HideLocationLabels);
